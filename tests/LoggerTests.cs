@@ -126,6 +126,7 @@ namespace Tests
             Assert.Equal("damaged", File.ReadAllText(Directory.GetFiles(MivaTorSettings.LogDir, "*_loadError_*").Single()));
             Assert.Equal("new log", (string)Entries("Test_{0:yyyyMMdd}.log.xml").Single().Element("Msg"));
 
+            File.Delete(MivaTorSettings.ConfigFile + ".readerror");
             File.WriteAllText(MivaTorSettings.ConfigFile, "<Settings>damaged");
             Logger.ForceConfigReload();
             Logger.WriteInfo("default settings");
@@ -139,6 +140,7 @@ namespace Tests
             MivaTorSettings.Write("<FileGrouping>d</FileGrouping>");
             Logger.ForceConfigReload();
             Directory.CreateDirectory(Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now)));
+            File.Delete("MivaTor.txt");
             Logger.WriteWarning("unwritable");
 
             Assert.Contains("Original exception: unwritable", File.ReadAllText("MivaTor.txt"));
