@@ -86,11 +86,11 @@ namespace Tests
         {
             MivaTorSettings.Write("<FileGrouping>d</FileGrouping><SaveLogPeriod>2</SaveLogPeriod><MaxLogSizeMB>1</MaxLogSizeMB>");
             Logger.ForceConfigReload();
-            string old = Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now.AddDays(-3)));
-            string kept = Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now.AddDays(-1)));
+            string old = MivaTorSettings.DailyLog(-3);
+            string kept = MivaTorSettings.DailyLog(-1);
             File.WriteAllText(old, "");
             File.WriteAllText(kept, "");
-            File.WriteAllText(Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now)), new string('x', 1025 * 1024));
+            File.WriteAllText(MivaTorSettings.DailyLog(), new string('x', 1025 * 1024));
 
             Logger.WriteInfo("after housekeeping");
 
@@ -120,7 +120,7 @@ namespace Tests
         {
             MivaTorSettings.Write("<FileGrouping>d</FileGrouping>");
             Logger.ForceConfigReload();
-            File.WriteAllText(Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now)), "damaged");
+            File.WriteAllText(MivaTorSettings.DailyLog(), "damaged");
             Logger.WriteInfo("new log");
 
             Assert.Equal("damaged", File.ReadAllText(Directory.GetFiles(MivaTorSettings.LogDir, "*_loadError_*").Single()));
@@ -139,7 +139,7 @@ namespace Tests
             // A folder where the log file should be: the entry goes to MivaTor.txt instead
             MivaTorSettings.Write("<FileGrouping>d</FileGrouping>");
             Logger.ForceConfigReload();
-            Directory.CreateDirectory(Path.Combine(MivaTorSettings.LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now)));
+            Directory.CreateDirectory(MivaTorSettings.DailyLog());
             File.Delete("MivaTor.txt");
             Logger.WriteWarning("unwritable");
 
@@ -167,6 +167,14 @@ namespace Tests
             Directory.CreateDirectory(LogDir);
             File.WriteAllText(ConfigFile, "<Settings><DefaultIfNotDefined><LogFile>" + LogDir + "/Default</LogFile></DefaultIfNotDefined>"
                 + "<AzureMonitor.Tests.dll><LogFile>" + LogDir + "/Test</LogFile>" + settings + "</AzureMonitor.Tests.dll></Settings>");
+        }
+
+        /// <summary>
+        /// The test assembly's log file with day grouping, days from today
+        /// </summary>
+        public static string DailyLog(int days = 0)
+        {
+            return Path.Combine(LogDir, string.Format("Test_{0:yyyyMMdd}.log.xml", DateTime.Now.AddDays(days)));
         }
 
         /// <summary>
