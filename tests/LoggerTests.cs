@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using MivaTor;
 using Xunit;
@@ -48,6 +49,23 @@ namespace Tests
             WriteAll("some");
 
             Assert.Equal(new[] { "1", "2", "4" }, Entries("Test_{0:yyyyMMdd}.log.xml").Select(e => (string)e.Element("Lvl")));
+        }
+
+        [Fact]
+        public void EntriesFromConcurrentThreadsAllLand()
+        {
+            MivaTorSettings.Write("<FileGrouping>d</FileGrouping>");
+            Logger.ForceConfigReload();
+            Parallel.For(0, 50, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i => Logger.WriteInfo("xml " + i));
+
+            Assert.Equal(50, Entries("Test_{0:yyyyMMdd}.log.xml").Length);
+            Assert.Empty(Directory.GetFiles(MivaTorSettings.LogDir, "*_loadError_*"));
+
+            MivaTorSettings.Write("<FileFormat>0</FileFormat><FileGrouping>d</FileGrouping>");
+            Logger.ForceConfigReload();
+            Parallel.For(0, 50, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i => Logger.WriteInfo("text " + i));
+
+            Assert.Equal(50, MivaTorSettings.Read("Test_{0:yyyyMMdd}.log").Split('\n').Count(l => l.Contains("text ")));
         }
 
         [Fact]

@@ -13,6 +13,9 @@ namespace MivaTor
 {
     public class Logger
     {
+        //Log files are loaded, changed and saved whole: one entry is written at a time
+        private static readonly object _writeLock = new object();
+
         #region Public Methods
         /// <summary>
         /// Use this function when a serious situation occurs that don't need stopping the scheduled tasks and which indicates the application will not be able to recover from this exception.
@@ -152,17 +155,20 @@ namespace MivaTor
 	    private static void WriteMessage(string msg, OriginalConstants.Severity logSeverity, Assembly callingAssembly, string logSourceMethod, Exception exc = null)
 	    {
 		    try{
-			    MivaTor.Internal.AssemblySetting asmSetting =  MivaTor.Internal.Config.GetInstance().GetAssemblySetting(callingAssembly.Location);
-
-			    if (logSeverity <= asmSetting.LogLevel)
+			    lock (_writeLock)
 			    {
-				    if (asmSetting.LogFileFormat == OriginalConstants.LogFormat.Xml)
+				    MivaTor.Internal.AssemblySetting asmSetting =  MivaTor.Internal.Config.GetInstance().GetAssemblySetting(callingAssembly.Location);
+
+				    if (logSeverity <= asmSetting.LogLevel)
 				    {
-					    WriteToXmlFile (CreateLogEntry (msg, logSeverity, callingAssembly.ManifestModule.Name, logSourceMethod, exc), asmSetting.GetLogFilePath ());
-				    } 
-				    else
-				    {
-					    WriteToTextFile (asmSetting.GetLogFilePath (), msg, logSeverity, callingAssembly, logSourceMethod, exc);	
+					    if (asmSetting.LogFileFormat == OriginalConstants.LogFormat.Xml)
+					    {
+						    WriteToXmlFile (CreateLogEntry (msg, logSeverity, callingAssembly.ManifestModule.Name, logSourceMethod, exc), asmSetting.GetLogFilePath ());
+					    } 
+					    else
+					    {
+						    WriteToTextFile (asmSetting.GetLogFilePath (), msg, logSeverity, callingAssembly, logSourceMethod, exc);	
+					    }
 				    }
 			    }
 		    } 
