@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using OriginalConstants = MivaTor.Internal.Constants;
 using System.Xml.Serialization;
 using System.Xml;
 using System.Reflection;
@@ -152,7 +151,7 @@ namespace MivaTor
         /// <param name="callingAssembly"></param>
         /// <param name="logSourceMethod"></param>
         /// <param name="exc"></param>
-	    private static void WriteMessage(string msg, OriginalConstants.Severity logSeverity, Assembly callingAssembly, string logSourceMethod, Exception exc = null)
+	    private static void WriteMessage(string msg, Constants.Severity logSeverity, Assembly callingAssembly, string logSourceMethod, Exception exc = null)
 	    {
 		    try{
 			    lock (_writeLock)
@@ -161,7 +160,7 @@ namespace MivaTor
 
 				    if (logSeverity <= asmSetting.LogLevel)
 				    {
-					    if (asmSetting.LogFileFormat == OriginalConstants.LogFormat.Xml)
+					    if (asmSetting.LogFileFormat == Constants.LogFormat.Xml)
 					    {
 						    WriteToXmlFile (CreateLogEntry (msg, logSeverity, callingAssembly.ManifestModule.Name, logSourceMethod, exc), asmSetting.GetLogFilePath ());
 					    } 
@@ -177,12 +176,12 @@ namespace MivaTor
 		    }
 	    }
 
-	    private static void WriteToLogFailed(Exception logEx, string msg, OriginalConstants.Severity logSeverity, Assembly callingAssembly, string logSourceMethod, Exception originalEx = null)
+	    private static void WriteToLogFailed(Exception logEx, string msg, Constants.Severity logSeverity, Assembly callingAssembly, string logSourceMethod, Exception originalEx = null)
 	    {
 		    try {
 			    try{
 				    WriteToTextFile ("MivaTor.txt", "Write to log failed with exception " + logEx.Message + ". Original log entry is written below this exception.", 
-					    OriginalConstants.Severity.Critical, Assembly.GetExecutingAssembly ()
+					    Constants.Severity.Critical, Assembly.GetExecutingAssembly ()
 				    , logSourceMethod, logEx);
 			    
 				    WriteToTextFile ("MivaTor.txt", "Original exception: " + msg, logSeverity, callingAssembly, logSourceMethod, originalEx);
@@ -213,7 +212,7 @@ namespace MivaTor
         /// <param name="callingAssembly"></param>
         /// <param name="logSourceMethod"></param>
         /// <param name="ex"></param>
-        private static void WriteToTextFile(string logFilePath, string msg, OriginalConstants.Severity logSeverity, System.Reflection.Assembly callingAssembly, string logSourceMethod, Exception ex = null)
+        private static void WriteToTextFile(string logFilePath, string msg, Constants.Severity logSeverity, System.Reflection.Assembly callingAssembly, string logSourceMethod, Exception ex = null)
         {
             StreamWriter sw = null;
             try
@@ -230,7 +229,7 @@ namespace MivaTor
             catch {}
         }
 
-        private static LogEntry CreateLogEntry(string message, OriginalConstants.Severity logSeverity, string assemblyName, string logSourceMethod, Exception exc = null)
+        private static LogEntry CreateLogEntry(string message, Constants.Severity logSeverity, string assemblyName, string logSourceMethod, Exception exc = null)
         {
             DateTime dt = DateTime.Now;
             LogEntry entry = new LogEntry();
