@@ -8,7 +8,7 @@ namespace MivaTor.Internal
 {
     #region Internal Classes
     /// <summary>
-    /// Handle configuration setting (one xml file - so only one MELRANIA logger instance per process)
+    /// Handle configuration setting (one xml file - so only one MivaTor logger instance per process)
     /// </summary>
     internal class Config
     {
@@ -37,10 +37,10 @@ namespace MivaTor.Internal
         {
             //First attempt places the config file in the shared HtDisplay directory, so that a single file serves every logged DLL and can be updated once.
             string dir = GetBaseDir();
-            string PrimaryConfigFile = System.IO.Path.GetFullPath(dir + @"..\HtDisplay\");
-            if (System.IO.Directory.Exists(PrimaryConfigFile))
+            string primaryConfigDirectory = System.IO.Path.GetFullPath(dir + @"..\HtDisplay\");
+            if (System.IO.Directory.Exists(primaryConfigDirectory))
             {
-                _configFile = System.IO.Path.Combine(PrimaryConfigFile, _configFile);
+                _configFile = System.IO.Path.Combine(primaryConfigDirectory, _configFile);
             }
             else
             {//If the first attempt directory doesn't exist, fall back to the original behavior of locating the config file in the same directory as the dll.
