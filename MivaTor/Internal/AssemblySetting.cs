@@ -159,17 +159,17 @@ namespace MivaTor.Internal
             switch (_fileGrouping)
             {
                 case Constants.FileGrouping.Year:
-                    return DateTime.Now.AddYears((-_saveLogPeriod));
+                    return DateTime.Now.AddYears(-_saveLogPeriod);
 
                 case Constants.FileGrouping.Month:
-                    return DateTime.Now.AddMonths((-_saveLogPeriod));
+                    return DateTime.Now.AddMonths(-_saveLogPeriod);
 
                 case Constants.FileGrouping.Week:
-                    return DateTime.Now.AddDays((-_saveLogPeriod) * 7);
+                    return DateTime.Now.AddDays(-_saveLogPeriod * 7);
 
                 case Constants.FileGrouping.Day:
                 default:
-                    return DateTime.Now.AddDays((-_saveLogPeriod));
+                    return DateTime.Now.AddDays(-_saveLogPeriod);
 
             }
         }
