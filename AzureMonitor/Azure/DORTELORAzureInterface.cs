@@ -13,12 +13,12 @@ namespace AzureMonitor.Azure
             {
                  
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                 var client1 = new RestClient(ConfigData.DORTELORPrintAPIURLProduction);     
-                 var request1 = new RestRequest("printers", Method.POST);
-                 request1.AddHeader("Content-Type", "application/json");
-                 request1.AddParameter("application/json", "{\"storeId\":\"" + storeId + "\"}" , ParameterType.RequestBody);
+                 var client = new RestClient(ConfigData.DORTELORPrintAPIURLProduction);     
+                 var request = new RestRequest("printers", Method.POST);
+                 request.AddHeader("Content-Type", "application/json");
+                 request.AddParameter("application/json", "{\"storeId\":\"" + storeId + "\"}" , ParameterType.RequestBody);
 
-                 var response1 = (RestResponse)await client1.ExecuteAsync(request1); 
+                 await client.ExecuteAsync(request);
                  
             }
             catch (System.Exception ex)
