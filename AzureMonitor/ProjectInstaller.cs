@@ -24,8 +24,8 @@ namespace AzureMonitor
 
             base.Dispose(disposing);
         }
-        private ServiceProcessInstaller AzureMonitorProcessInstaller1;
-        private ServiceInstaller AzureMonitor;
+        private ServiceProcessInstaller AzureMonitorProcessInstaller;
+        private ServiceInstaller AzureMonitorServiceInstaller;
 
         private IContainer components;
 
@@ -36,26 +36,26 @@ namespace AzureMonitor
         /// </summary>
         private void InitializeComponent()
         {
-            this.AzureMonitorProcessInstaller1 = new ServiceProcessInstaller();
-            this.AzureMonitor = new ServiceInstaller();
+            this.AzureMonitorProcessInstaller = new ServiceProcessInstaller();
+            this.AzureMonitorServiceInstaller = new ServiceInstaller();
             // 
-            // AzureMonitorProcessInstaller1
+            // AzureMonitorProcessInstaller
             // 
-            this.AzureMonitorProcessInstaller1.Account = ServiceAccount.LocalSystem;
-            this.AzureMonitorProcessInstaller1.Password = null;
-            this.AzureMonitorProcessInstaller1.Username = null;
+            this.AzureMonitorProcessInstaller.Account = ServiceAccount.LocalSystem;
+            this.AzureMonitorProcessInstaller.Password = null;
+            this.AzureMonitorProcessInstaller.Username = null;
             // 
-            // AzureMonitor
+            // AzureMonitorServiceInstaller
             // 
-            this.AzureMonitor.DisplayName = "Azure Monitor service";
-            this.AzureMonitor.ServiceName = "AzureMonitor";
-            this.AzureMonitor.StartType = ServiceStartMode.Automatic;
+            this.AzureMonitorServiceInstaller.DisplayName = "Azure Monitor service";
+            this.AzureMonitorServiceInstaller.ServiceName = "AzureMonitor";
+            this.AzureMonitorServiceInstaller.StartType = ServiceStartMode.Automatic;
             // 
             // ProjectInstaller
             // 
             this.Installers.AddRange(new Installer[] {
-            this.AzureMonitorProcessInstaller1,
-            this.AzureMonitor});
+            this.AzureMonitorProcessInstaller,
+            this.AzureMonitorServiceInstaller});
 
         }
     }
